@@ -27,7 +27,7 @@ public class PowerShellRunner : IPowerShellRunner
     /// </summary>
     public async Task<ScriptResult> ExecuteScriptAsync(
         string scriptName,
-        Dictionary<string, object>? parameters = null,
+        Dictionary<string, object?>? parameters = null,
         CancellationToken cancellationToken = default)
     {
         var scriptsPath = _configService.GetScriptsPath();

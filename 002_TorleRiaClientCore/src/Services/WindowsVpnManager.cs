@@ -21,6 +21,7 @@ public class WindowsVpnManager
     /// </summary>
     private const int RAS_MaxEntryName = 256;
     private const int RAS_MaxDeviceType = 16;
+    private const int RAS_MaxDeviceName = 128;
     private const int RAS_MaxPhoneNumber = 128;
     private const int RAS_MaxCallbackNumber = 128;
     private const int PWLEN = 256;
@@ -237,6 +238,7 @@ public class WindowsVpnManager
         public int xDlg;
         public int yDlg;
         public uint dwSubEntry;
+        public uint dwError;
         public IntPtr reserved;
         public IntPtr reserved2;
     }
@@ -254,14 +256,14 @@ public class WindowsVpnManager
         public string szEntryName;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceType + 1)]
         public string szDeviceType;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceName + 1)]
         public string szDeviceName;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
         public string szPhonebook;
         public int dwSubEntry;
         public Guid guidEntry;
         public uint dwFlags;
-        public Guid luid;
+        public long luid;
         public Guid guidCorrelationId;
     }
 
@@ -273,7 +275,7 @@ public class WindowsVpnManager
         public uint dwError;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceType + 1)]
         public string szDeviceType;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceName + 1)]
         public string szDeviceName;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxPhoneNumber + 1)]
         public string szPhoneNumber;
