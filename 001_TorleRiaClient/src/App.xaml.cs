@@ -109,22 +109,24 @@ public partial class App : Application
         base.OnStartup(e);
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
+        // The process ends once OnExit returns, so each step is waited for here. Task.Run keeps
+        // the continuations off this blocked UI thread.
         // Disconnect VPN on app exit if connected
         try
         {
             var vpnService = _host.Services.GetService<IVpnService>();
             if (vpnService != null && vpnService.Status == ConnectionStatus.Connected)
             {
-                await vpnService.DisconnectAsync();
+                Task.Run(vpnService.DisconnectAsync).GetAwaiter().GetResult();
             }
         }
         catch { }
 
         using (_host)
         {
-            await _host.StopAsync(TimeSpan.FromSeconds(5));
+            Task.Run(() => _host.StopAsync(TimeSpan.FromSeconds(5))).GetAwaiter().GetResult();
         }
 
         // ReleaseMutex only succeeds on the thread that took ownership in the constructor.

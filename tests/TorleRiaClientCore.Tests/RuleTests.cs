@@ -1,8 +1,12 @@
 using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
 using TorleRia.Client.Core.Interfaces;
 using TorleRia.Client.Core.Models;
 using TorleRia.Client.Core.Services;
@@ -131,6 +135,40 @@ public class RuleTests
 
         Assert.Empty(Directory.GetFiles(temp, "*.pfx"));
         Assert.Null(Environment.GetEnvironmentVariable("TORLERIA_PFX_PWD"));
+    }
+
+    /// <summary>
+    /// Keeps the file that the device import is handed, since Import-PfxCertificate is Windows' own.
+    /// </summary>
+    private sealed class ImportRecorder : IPowerShellRunner
+    {
+        public byte[] Pfx { get; private set; } = [];
+
+        public Task<ScriptResult> ExecuteScriptAsync(string scriptName, Dictionary<string, object?>? parameters = null, CancellationToken cancellationToken = default) =>
+            throw new NotSupportedException();
+
+        public Task<ScriptResult> ExecuteCommandAsync(string command, CancellationToken cancellationToken = default)
+        {
+            Pfx = File.ReadAllBytes(Regex.Match(command, "-FilePath '([^']+)'").Groups[1].Value);
+            return Task.FromResult(ScriptResult.Fail("not imported"));
+        }
+    }
+
+    [Fact]
+    public async Task Pem_device_certificate_reaches_the_importer_as_a_pfx_with_its_key()
+    {
+        using var key = RSA.Create(2048);
+        using var device = new CertificateRequest("CN=TorleRia device", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
+        var recorder = new ImportRecorder();
+        var certificates = new CertificateService(NullLogger<CertificateService>.Instance, recorder);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            certificates.InstallDeviceCertificateAsync(device.ExportCertificatePem() + "\n" + key.ExportPkcs8PrivateKeyPem(), "secret"));
+
+        using var imported = X509CertificateLoader.LoadPkcs12(recorder.Pfx, "secret");
+        Assert.Equal(device.Thumbprint, imported.Thumbprint);
+        Assert.True(imported.HasPrivateKey);
     }
 
     [Fact]

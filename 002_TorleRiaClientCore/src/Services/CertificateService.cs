@@ -73,11 +73,13 @@ public class CertificateService : ICertificateService
         try
         {
             byte[] certBytes;
-            // Input with a PEM header is decoded from PEM; anything else is treated as bare base64
-            // of the certificate bytes.
+            // Input with a PEM header holds the certificate and its private key, which are joined
+            // into a PFX under the given password; anything else is treated as bare base64 of the
+            // certificate bytes.
             if (pemCertificate.Contains("-----BEGIN"))
             {
-                certBytes = DecodePemCertificate(pemCertificate);
+                using var pemDevice = X509Certificate2.CreateFromPem(pemCertificate, pemCertificate);
+                certBytes = pemDevice.Export(X509ContentType.Pfx, password);
             }
             else
             {
