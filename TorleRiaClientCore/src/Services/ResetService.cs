@@ -172,12 +172,12 @@ public class ResetService : IResetService
             }
 
             // Clear roaming config from ApplicationData
-            var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            var machineConfigDir = Path.Combine(commonAppData, "TorleRia");
-            if (Directory.Exists(machineConfigDir))
+            var roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var roamingConfigDir = Path.Combine(roamingAppData, "TorleRia");
+            if (Directory.Exists(roamingConfigDir))
             {
-                Directory.Delete(machineConfigDir, recursive: true);
-                _logger.LogInformation("Removed config directory: {Path}", machineConfigDir);
+                Directory.Delete(roamingConfigDir, recursive: true);
+                _logger.LogInformation("Removed config directory: {Path}", roamingConfigDir);
             }
 
             _logger.LogInformation("Configuration files cleared");
