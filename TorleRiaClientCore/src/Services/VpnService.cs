@@ -198,9 +198,9 @@ public class VpnService : IVpnService
             // - Integrity (Prf): sha256 → SHA256
             // - DH: modp2048 (Group14) → Group14
             // - PFS: modp2048 → PFS2048
-            var command = @"
+            var command = $@"
                 Set-VpnConnectionIPsecConfiguration `
-                    -ConnectionName 'TorleRia' `
+                    -ConnectionName '{VpnConnectionName}' `
                     -AuthenticationTransformConstants 'GCMAES256' `
                     -CipherTransformConstants 'GCMAES256' `
                     -EncryptionMethod 'AES256' `

@@ -160,7 +160,7 @@ public class WindowsVpnManager
         public string szAutodialFunc;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceType + 1)]
         public string szDeviceType;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceName)]
         public string szDeviceName;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32 + 1)]
         public string szX25PadType;
@@ -393,7 +393,7 @@ public class WindowsVpnManager
         _logger.LogInformation("Deleting VPN profile: {ProfileName}", profileName);
         // A null phonebook selects the default phonebook. Failures are logged, never thrown.
         var result = RasDeleteEntry(null!, profileName);
-        if (result != 0 && result != 2) // 0 = success, 2 = not found
+        if (result != ERROR_SUCCESS && result != 2) // 2 = not found
         {
             _logger.LogWarning("Failed to delete VPN profile. Error code: {ErrorCode}", result);
         }
@@ -431,7 +431,7 @@ public class WindowsVpnManager
         if (hRasConn != IntPtr.Zero)
         {
             uint result = RasHangUp(hRasConn);
-            if (result != 0)
+            if (result != ERROR_SUCCESS)
             {
                 _logger.LogWarning("Failed to disconnect VPN. Error code: {ErrorCode}", result);
             }
@@ -468,7 +468,7 @@ public class WindowsVpnManager
         // of copying data. A missing entry returns another code and yields false.
         int size = 0;
         uint result = RasGetEntryProperties(null!, profileName, IntPtr.Zero, ref size, IntPtr.Zero, IntPtr.Zero);
-        return result == ERROR_BUFFER_TOO_SMALL || result == 0;
+        return result == ERROR_BUFFER_TOO_SMALL || result == ERROR_SUCCESS;
     }
 
     private IntPtr GetVpnConnectionHandle(string profileName)
