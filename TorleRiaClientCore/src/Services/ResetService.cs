@@ -92,7 +92,6 @@ public class ResetService : IResetService
             // case, is removed, not only ones installed by this client. ToList materializes the
             // matches before Remove changes the store.
             var certificatesToRemove = store.Certificates
-                .Cast<X509Certificate2>()
                 .Where(cert =>
                     cert.Subject.Contains("TorleRia", StringComparison.OrdinalIgnoreCase) ||
                     cert.Issuer.Contains("TorleRia", StringComparison.OrdinalIgnoreCase))
@@ -129,7 +128,6 @@ public class ResetService : IResetService
             // In Root only the subject is checked, so a root whose issuer matches but whose
             // subject does not is kept.
             var certificatesToRemove = store.Certificates
-                .Cast<X509Certificate2>()
                 .Where(cert =>
                     cert.Subject.Contains("TorleRia", StringComparison.OrdinalIgnoreCase))
                 .ToList();

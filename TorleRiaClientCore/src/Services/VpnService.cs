@@ -145,7 +145,6 @@ public class VpnService : IVpnService
             // qualify and the first match wins when several exist.
             var caCert = store.Certificates
                 .Find(X509FindType.FindBySubjectName, VpnConnectionName, false)
-                .Cast<X509Certificate2>()
                 .FirstOrDefault();
 
             store.Close();
